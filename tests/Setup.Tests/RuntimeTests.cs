@@ -44,8 +44,15 @@ public sealed class SignedInstallers : IDisposable
     private void Tool(string file, params string[] args)
     {
         var start = new ProcessStartInfo(file, string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
-        { UseShellExecute = false, WorkingDirectory = Dir, RedirectStandardOutput = true };
+        { UseShellExecute = false, WorkingDirectory = Dir };
         start.EnvironmentVariables["HOME"] = Dir;
+        Tool(start);
+    }
+
+    /// <summary>Runs one of Mono's signing tools, which must succeed; its chatter is dropped.</summary>
+    public static void Tool(ProcessStartInfo start)
+    {
+        start.RedirectStandardOutput = true;
         using var p = Process.Start(start)!;
         p.StandardOutput.ReadToEnd();
         p.WaitForExit();
@@ -85,8 +92,9 @@ sealed class FileServer : IDisposable
             {
                 var request = new StringBuilder();
                 var buffer = new byte[4096];
-                while (!request.ToString().Contains("\r\n\r\n"))
-                    request.Append(Encoding.ASCII.GetString(buffer, 0, await stream.ReadAsync(buffer, 0, buffer.Length)));
+                int read;
+                while (!request.ToString().Contains("\r\n\r\n") && (read = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                    request.Append(Encoding.ASCII.GetString(buffer, 0, read));
                 var head = Encoding.ASCII.GetBytes(
                     $"HTTP/1.1 {(_body is null ? "404 Not Found" : "200 OK")}\r\nContent-Length: {_body?.Length ?? 0}\r\n" +
                     "Content-Type: application/octet-stream\r\nConnection: close\r\n\r\n");
@@ -108,12 +116,7 @@ public class RuntimeTests : IClassFixture<SignedInstallers>
     {
         var run = new SetupRun(runtimeInstalled: false);
         run.Environment["FASTFOLDER_SETUP_RUNTIME_URL"] = url;
-        var trust = run.StartInfo("certmgr", "-add", "-c", "Trust", _signed.Root);
-        trust.RedirectStandardOutput = true;
-        using var certmgr = Process.Start(trust)!;
-        certmgr.StandardOutput.ReadToEnd();
-        certmgr.WaitForExit();
-        Assert.Equal(0, certmgr.ExitCode);
+        SignedInstallers.Tool(run.StartInfo("certmgr", "-add", "-c", "Trust", _signed.Root));   // this run's HOME trusts the test root
         return run;
     }
 
