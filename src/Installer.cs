@@ -210,14 +210,14 @@ static class Installer
 
         if (string.Equals(Path.GetDirectoryName(self), dir, StringComparison.OrdinalIgnoreCase))
         {
-            // The uninstaller is the one file left and it is us. cmd.exe waits for this
-            // process to close, then removes both it and the now-empty folder. The paths go
+            // The uninstaller is the one file left and it is us. cmd.exe, started as this process
+            // exits, waits for it to close, then removes both it and the now-empty folder. The paths go
             // in through the environment so that cmd.exe does not parse them.
             var cmd = "/c ping -n 3 127.0.0.1 >nul & del /f /q \"%FASTFOLDER_UNINSTALL_SELF%\" & rmdir /q \"%FASTFOLDER_UNINSTALL_DIR%\"";
             var start = new ProcessStartInfo("cmd.exe", cmd) { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden };
             start.EnvironmentVariables["FASTFOLDER_UNINSTALL_SELF"] = self;
             start.EnvironmentVariables["FASTFOLDER_UNINSTALL_DIR"]  = dir;
-            Process.Start(start);
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => Process.Start(start);
             Log.Write("Scheduled removal of the uninstaller and folder");
         }
         else

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 namespace FastFolder.Setup.Tests;
 
@@ -108,6 +110,30 @@ public sealed class WizardTests : IDisposable
         Assert.False(Directory.Exists(_run.App));
         Assert.False(Directory.Exists(Path.Combine(_run.Dir, "FastFolder")));
         Assert.Null(Installer.ExistingInstallDir());
+    }
+
+    [Fact]
+    public void Installed_uninstaller_removes_itself_when_its_window_closes_late()
+    {
+        Assert.Equal(0, _run.Setup("/S", "/DIR=" + _run.App));
+        using var wizard = Process.Start(_run.StartInfo("mono", Path.Combine(_run.App, "Uninstall.exe"), "/uninstall", "/LOG=" + _run.LogPath))!;
+        var window = Xdotool("search", "--sync", "--name", $"^{Installer.ProductName} Setup$");
+        Xdotool("windowfocus", "--sync", window, "key", "Return");   // Uninstall
+        for (var i = 0; i < 100 && !_run.Log.Contains("Uninstall complete"); i++) Thread.Sleep(100);
+        Thread.Sleep(4000);                                           // the Finish page stays up
+        Xdotool("windowfocus", "--sync", window, "key", "Return");   // Finish
+
+        Assert.True(wizard.WaitForExit(30_000));
+        for (var i = 0; i < 100 && Directory.Exists(_run.App); i++) Thread.Sleep(100);
+        Assert.False(Directory.Exists(_run.App));
+    }
+
+    private static string Xdotool(params string[] args)
+    {
+        using var p = Process.Start(new ProcessStartInfo("xdotool", string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var output = p.StandardOutput.ReadToEnd().Trim();
+        p.WaitForExit();
+        return output;
     }
 
     [Fact]
