@@ -128,9 +128,11 @@ public sealed class WizardTests : IDisposable
         Assert.False(Directory.Exists(_run.App));
     }
 
-    private static string Xdotool(params string[] args)
+    private string Xdotool(params string[] args)
     {
-        using var p = Process.Start(new ProcessStartInfo("xdotool", string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var start = _run.StartInfo("xdotool", args);
+        start.RedirectStandardOutput = true;
+        using var p = Process.Start(start)!;
         var output = p.StandardOutput.ReadToEnd().Trim();
         p.WaitForExit();
         return output;
