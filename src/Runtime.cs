@@ -138,7 +138,7 @@ static class Runtime
             if (!AuthenticodeMatches(path))
                 return "The signature on the downloaded runtime installer does not match its contents, so it was not run.";
 
-            using var chain = new System.Security.Cryptography.X509Certificates.X509Chain();
+            using var chain = new X509Chain();
             chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
             if (!chain.Build(cert))
                 return "The signature on the downloaded runtime installer is not trusted, so it was not run.";
