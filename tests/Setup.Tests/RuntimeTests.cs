@@ -49,14 +49,15 @@ public sealed class SignedInstallers : IDisposable
         Tool(start);
     }
 
-    /// <summary>Runs one of Mono's signing tools, which must succeed; its chatter is dropped.</summary>
-    public static void Tool(ProcessStartInfo start)
+    /// <summary>Runs a tool, which must succeed, and returns what it printed.</summary>
+    public static string Tool(ProcessStartInfo start)
     {
         start.RedirectStandardOutput = true;
         using var p = Process.Start(start)!;
-        p.StandardOutput.ReadToEnd();
+        var output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         Assert.Equal(0, p.ExitCode);
+        return output;
     }
 
     public void Dispose()

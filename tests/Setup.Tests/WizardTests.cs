@@ -128,15 +128,7 @@ public sealed class WizardTests : IDisposable
         Assert.False(Directory.Exists(_run.App));
     }
 
-    private string Xdotool(params string[] args)
-    {
-        var start = _run.StartInfo("xdotool", args);
-        start.RedirectStandardOutput = true;
-        using var p = Process.Start(start)!;
-        var output = p.StandardOutput.ReadToEnd().Trim();
-        p.WaitForExit();
-        return output;
-    }
+    private string Xdotool(params string[] args) => SignedInstallers.Tool(_run.StartInfo("xdotool", args)).Trim();
 
     [Fact]
     public void Wizard_update_keeps_the_earlier_desktop_shortcut_choice()
